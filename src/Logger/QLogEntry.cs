@@ -27,7 +27,7 @@ namespace Zenlefen.Logger
             Module = parts[ 0 ].Trim();
             Time = DateTime.Parse( parts[ 1 ] );
             Level = (LOG_LEVEL)Enum.Parse( typeof( LOG_LEVEL ), parts[ 2 ].Trim() );
-            Message = parts[ 3 ].TrimEnd();
+            Message = parts[ 3 ].Trim();
         }
 
         public QLogEntry( string msg, LOG_LEVEL level, string module )

@@ -977,4 +977,56 @@ namespace Zenlefen.Utilities
         return GetAppDataPath(programName) + @"\" + programName + ".config";
       }
     }
+
+    // ============================
+    // = SyroRia                  =
+    // ============================
+    //
+    // File helpers used by the logger, the DLL loader, the zip and the IP database
+    public static class SyroRia
+    {
+        // The files that match the pattern, oldest write first
+        public static List<FileInfo> GetDirectoryInWriteDateOrder(string dir, string pattern)
+        {
+            List<FileInfo> files = new List<FileInfo>(new DirectoryInfo(dir).GetFiles(pattern));
+            files.Sort(delegate(FileInfo a, FileInfo b) { return a.LastWriteTimeUtc.CompareTo(b.LastWriteTimeUtc); });
+            return files;
+        }
+
+        // The full path of the newest file that matches the pattern, or null when there is none
+        public static string GetNewestFile(string dir, string pattern)
+        {
+            List<FileInfo> files = GetDirectoryInWriteDateOrder(dir, pattern);
+            return (files.Count == 0) ? null : files[files.Count - 1].FullName;
+        }
+
+        public static byte[] ReadFileBytes(string path)
+        {
+            return File.ReadAllBytes(path);
+        }
+
+        public static void WriteBytesToFile(string path, byte[] bytes)
+        {
+            File.WriteAllBytes(path, bytes);
+        }
+
+        public static void CreateDirectoryIfDoesntExist(string dir)
+        {
+            if (!Directory.Exists(dir))
+                Directory.CreateDirectory(dir);
+        }
+
+        public static byte[] MD5FileHash(string path)
+        {
+            using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                return md5.ComputeHash(File.ReadAllBytes(path));
+        }
+
+        public static string GetRelativePath(string basePath, string path)
+        {
+            Uri baseUri = new Uri(Path.GetFullPath(basePath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
+            string relative = Uri.UnescapeDataString(baseUri.MakeRelativeUri(new Uri(Path.GetFullPath(path))).ToString());
+            return relative.Replace('/', Path.DirectorySeparatorChar);
+        }
+    }
 }
