@@ -157,6 +157,16 @@ namespace Zenlefen.Utilities
 
             AssemblyName[] names = caller.GetReferencedAssemblies();
 
+            foreach (AssemblyName name in names)
+            {
+                Assembly assembly = Assembly.Load(name);
+                foreach (Type t in assembly.GetTypes())
+                {
+                    if (t.GetInterface(interfaceType.Name) != null)
+                        return new RuntimeDLL(assembly);
+                }
+            }
+
             return null;
         }
 
@@ -189,6 +199,7 @@ namespace Zenlefen.Utilities
             Version = an.Version.ToString();
             Culture = an.CultureInfo.ToString();
             PublicKey = an.GetPublicKey();
+            LoadedAssembly = alreadyLoadedAssembly;
 
         }
 

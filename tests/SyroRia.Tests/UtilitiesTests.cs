@@ -4,24 +4,11 @@ using System.Net;
 using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
+using Zenlefen.Tests.Plugin;
 using Zenlefen.Utilities;
 
 namespace Zenlefen.Tests
 {
-    // The caller's plug-in interface and the class that implements it
-    public interface IGreeter
-    {
-        string Greet(string name);
-    }
-
-    public class Greeter : MarshalByRefObject, IGreeter
-    {
-        public string Greet(string name)
-        {
-            return "Hello " + name + " from " + AppDomain.CurrentDomain.FriendlyName;
-        }
-    }
-
     public class UtilitiesTests
     {
         [Fact]
@@ -44,7 +31,7 @@ namespace Zenlefen.Tests
         [Fact]
         public void RuntimeDLLChecksHashThenBinds()
         {
-            string file = Path.GetFileName(typeof(Greeter).Assembly.CodeBase);
+            string file = "SyroRia.TestPlugin.dll";
             byte[] hash = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(TestFolders.Build, file)));
 
             Assert.Throws<InvalidDataException>(() => RuntimeDLL.NewFromFile(TestFolders.Build, file, new byte[16]));
@@ -52,6 +39,20 @@ namespace Zenlefen.Tests
             dll.WeakLoad();
 
             Assert.StartsWith("Hello you", ((IGreeter)dll.BindToInterface(typeof(IGreeter))).Greet("you"));
+        }
+
+        [Fact]
+        public void GetDLLContainingInterfaceSearchesReferencedAssemblies()
+        {
+            RuntimeDLL dll = RuntimeDLL.GetDLLContainingInterface(typeof(IGreeter));
+
+            Assert.Equal(typeof(Greeter).Assembly, dll.LoadedAssembly);
+            Assert.IsType<Greeter>(dll.BindToInterface(typeof(IGreeter)));
+            Assert.Null(RuntimeDLL.GetDLLContainingInterface(typeof(IUnimplemented)));
+        }
+
+        public interface IUnimplemented
+        {
         }
 
         [Fact]
