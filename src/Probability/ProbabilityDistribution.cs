@@ -125,7 +125,18 @@ namespace Zenlefen.Probability {
 		}
 
 		public override int StdDev {
-			get { throw new Exception("The method or operation is not implemented."); }
+			get {
+				double mean = 0;
+				for(int i = 0; i < Span; i++) {
+					mean += i*PDF[i];
+				}
+				mean /= PDFSum;
+				double sum = 0;
+				for(int i = 0; i < Span; i++) {
+					sum += (i-mean)*(i-mean)*PDF[i];
+				}
+				return (int)Math.Sqrt(sum/PDFSum);
+			}
 		}
 
 		public override double p(int x) {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 using Zenlefen.Logger;
@@ -9,6 +10,61 @@ namespace Zenlefen.Tests
 {
     public class LoggerTests
     {
+        [Fact]
+        public void InMemoryLogFiltersAndDrains()
+        {
+            List<QLogEntry> seen = new List<QLogEntry>();
+            QLogger logger = new QLogger(true, null, seen.Add);
+            logger.LogDebug0("Net", "connect");
+            logger.LogInfo("Disk", "read ok");
+            logger.LogWarning("Net", "slow\nreply");
+            logger.LogError("Disk", "full");
+            Assert.Equal(4, seen.Count);
+            Assert.Equal(4, logger.MessageCount);
+
+            logger.FilterLevelDisplay = LOG_LEVEL.L2_INFO;
+            Assert.Equal(3, logger.MessageCount);
+            logger.FilterModule = "Net";
+            Assert.Equal(1, logger.MessageCount);
+            logger.FilterModule = "";
+            logger.FilterText = "o";
+            List<string> lines = logger.GetLogEntriesAsStrings();
+            Assert.Equal(3, lines.Count);
+            Assert.EndsWith("read ok", lines[0]);
+            Assert.Equal("reply", lines[2]);
+            Assert.Equal(0, logger.MessageCount);
+
+            List<QLogEntry> newest = logger.GetLogEntriesFiltered(2, LOG_LEVEL.L0_DEBUG, "Net");
+            Assert.Equal(new[] { "slow\nreply", "connect" }, newest.ConvertAll(e => e.Message));
+            Assert.Equal("full", logger.GetLogEntriesFiltered(5, LOG_LEVEL.L4_ERROR, null).Single().Message);
+        }
+
+        [Fact]
+        public void ConsoleConsumerThreadPrintsEntries()
+        {
+            QLogger logger = new QLogger(true, null, null);
+            logger.LogInfo("Mod", "to the console");
+            StringWriter output = new StringWriter();
+            TextWriter original = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                logger.LaunchConsoleConsumerThread();
+                string text = "";
+                for (int i = 0; i < 100 && !text.Contains("to the console"); i++)
+                {
+                    Thread.Sleep(50);
+                    lock (Console.Out)
+                        text = output.ToString();
+                }
+                Assert.Contains("| L2_INFO  | to the console", text);
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+        }
+
         [Fact]
         public void FileLogReadsBackWithExceptionLinesJoined()
         {

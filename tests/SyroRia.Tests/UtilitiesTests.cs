@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using Zenlefen.Tests.Plugin;
@@ -89,6 +92,109 @@ namespace Zenlefen.Tests
             Assert.Equal("FR", country);
             Assert.Equal("EU", continent);
             Assert.False(IPRangeLocation.LookupCountryAndContinentFromIP(IPAddress.Parse("3.0.0.1"), out country, out continent));
+        }
+
+        [Fact]
+        public void SingleKeyEncryptionRoundTrips()
+        {
+            ZenlefenSingleKeyEncryption des = new ZenlefenSingleKeyEncryption(ZenlefenSingleKeyEncryption.GenerateKey());
+            byte[] data = new byte[5000];
+            new Random(1).NextBytes(data);
+
+            byte[] encrypted = des.Encrypt(data);
+            Assert.NotEqual(data, encrypted);
+            Assert.Equal(data, des.Decrypt(encrypted));
+            Assert.Throws<ArgumentException>(() => des.Encrypt(new byte[ZenlefenSingleKeyEncryption.MAX_LEN + 1]));
+        }
+
+        [Fact]
+        public void PublicKeyEncryptionSignsAndEncrypts()
+        {
+            byte[] pair, publicKey;
+            ZenlefenPublicKeyEncryption.GenerateKeyPairs(out pair, out publicKey);
+            ZenlefenPublicKeyEncryption owner = new ZenlefenPublicKeyEncryption(pair);
+            ZenlefenPublicKeyEncryption others = new ZenlefenPublicKeyEncryption(publicKey);
+            byte[] data = Encoding.UTF8.GetBytes("signed and sealed");
+
+            byte[] signature = owner.Sign(data);
+            Assert.True(others.Verify(data, signature));
+            Assert.False(others.Verify(Encoding.UTF8.GetBytes("signed and sealeD"), signature));
+            Assert.Equal(data, owner.Decrypt(others.Encrypt(data)));
+        }
+
+        [Fact]
+        public void MonitorsGoInErrorAfterSetChecksOutOfLimits()
+        {
+            ZenlefenVirtualMemoryMonitor memory = new ZenlefenVirtualMemoryMonitor();
+            memory.SetLimits(float.MaxValue, 1, 2);
+            Assert.True(memory.WithinLimits);
+            memory.SetLimits(1, 0, 2);
+            Assert.False(memory.WithinLimits);
+            Assert.False(memory.InError);
+            Assert.False(memory.WithinLimits);
+            Assert.True(memory.InError);
+
+            // Mono names a process's instance by its id
+            ZenlefenPerformanceMonitor counter = ZenlefenPerformanceMonitor.GetProcessVirtualMemoryCounter(Process.GetCurrentProcess().Id.ToString());
+            counter.SetLimits(float.MaxValue, 1, 1);
+            Assert.True(counter.WithinLimits);
+            counter.SetLimits(1, 0, 1);
+            Assert.False(counter.WithinLimits);
+            Assert.True(counter.InError);
+        }
+
+        [Fact]
+        public void RangeCondenserJoinsConsecutiveValues()
+        {
+            ZenlefenRangeCondenser condenser = new ZenlefenRangeCondenser();
+            foreach (long value in new long[] { 12, 4, 9, 3, 5, 10, 7 })
+                condenser.Add(value);
+
+            Assert.Equal("3-5; 7; 9-10; 12", condenser.ToString());
+        }
+
+        [Fact]
+        public void ConfigSettingsWriteReadAndRemove()
+        {
+            string program = "SyroRiaTests" + Guid.NewGuid().ToString("N");
+            string file = ZenlefenConfigSettings.GetConfigFilePath(program);
+            Directory.CreateDirectory(ZenlefenConfigSettings.GetAppDataPath(program));
+            File.WriteAllText(file, "<configuration><appSettings /></configuration>");
+            try
+            {
+                ZenlefenConfigSettings.WriteSetting(file, "color", "red");
+                ZenlefenConfigSettings.WriteSetting(file, "size", "3");
+                ZenlefenConfigSettings.WriteSetting(file, "color", "blue");
+                Assert.Equal("blue", ZenlefenConfigSettings.ReadSetting(file, "color"));
+                Assert.Equal(new Dictionary<string, string> { { "color", "blue" }, { "size", "3" } }, ZenlefenConfigSettings.ReadAllSettings(file));
+
+                ZenlefenConfigSettings.RemoveSetting(program, "color");
+                Assert.Null(ZenlefenConfigSettings.ReadSetting(file, "color"));
+                Assert.Equal("3", ZenlefenConfigSettings.ReadSetting(file, "size"));
+
+                File.WriteAllText(file, "<configuration />");
+                Assert.Throws<InvalidOperationException>(() => ZenlefenConfigSettings.ReadSetting(file, "size"));
+            }
+            finally
+            {
+                Directory.Delete(ZenlefenConfigSettings.GetAppDataPath(program), true);
+            }
+        }
+
+        [Fact]
+        public void StatsOnKnownData()
+        {
+            double[] data = { 9, 4, 2, 4, 5, 4, 7, 5 };
+            double max, min;
+            ZenlefenStats.Range(data, out max, out min);
+
+            Assert.Equal(9, max);
+            Assert.Equal(2, min);
+            Assert.Equal(5, ZenlefenStats.Median(data));
+            Assert.Equal(5, ZenlefenStats.Average(data));
+            Assert.Equal(2, ZenlefenStats.StandardDeviation(data), 12);
+            Assert.Equal(1, ZenlefenStats.CorrelationCoefficient(data, Array.ConvertAll(data, x => 3 * x + 1)), 12);
+            Assert.Equal(-1, ZenlefenStats.CorrelationCoefficient(data, Array.ConvertAll(data, x => -x)), 12);
         }
     }
 }
