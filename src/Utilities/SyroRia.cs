@@ -574,11 +574,11 @@ namespace Zenlefen.Utilities
             ZenlefenPerformanceMonitor p = null;
             try
             {
-                p = new ZenlefenPerformanceMonitor("Process", "Processor Time", processName);
+                p = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName);
             }
             catch
             {
-                p = new ZenlefenPerformanceMonitor("Process", "Processor Time", processName + ".scr");
+                p = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName + ".scr");
             }
 
             return p;

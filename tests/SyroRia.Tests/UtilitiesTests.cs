@@ -141,6 +141,13 @@ namespace Zenlefen.Tests
             counter.SetLimits(1, 0, 1);
             Assert.False(counter.WithinLimits);
             Assert.True(counter.InError);
+
+            ZenlefenPerformanceMonitor cpu = ZenlefenPerformanceMonitor.GetProcessCPUTimeCounter(Process.GetCurrentProcess().Id.ToString());
+            Stopwatch busy = Stopwatch.StartNew();
+            double sum = 0;
+            while (busy.ElapsedMilliseconds < 300)
+                sum += Math.Sqrt(sum + 1);
+            Assert.True(cpu.NewValue > 0);
         }
 
         [Fact]
