@@ -135,14 +135,15 @@ namespace Zenlefen.Tests
             Assert.True(memory.InError);
 
             // Mono names a process's instance by its id
-            ZenlefenPerformanceMonitor counter = ZenlefenPerformanceMonitor.GetProcessVirtualMemoryCounter(Process.GetCurrentProcess().Id.ToString());
+            string instance = Process.GetCurrentProcess().Id.ToString();
+            ZenlefenPerformanceMonitor counter = ZenlefenPerformanceMonitor.GetProcessVirtualMemoryCounter(instance);
             counter.SetLimits(float.MaxValue, 1, 1);
             Assert.True(counter.WithinLimits);
             counter.SetLimits(1, 0, 1);
             Assert.False(counter.WithinLimits);
             Assert.True(counter.InError);
 
-            ZenlefenPerformanceMonitor cpu = ZenlefenPerformanceMonitor.GetProcessCPUTimeCounter(Process.GetCurrentProcess().Id.ToString());
+            ZenlefenPerformanceMonitor cpu = ZenlefenPerformanceMonitor.GetProcessCPUTimeCounter(instance);
             Stopwatch busy = Stopwatch.StartNew();
             double sum = 0;
             while (busy.ElapsedMilliseconds < 300)
