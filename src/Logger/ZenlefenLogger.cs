@@ -282,18 +282,20 @@ namespace Zenlefen.Logger {
 			return qList;
 		}
 		public List<string> GetLogEntriesAsStrings() {
-			int max = MessageCount;
-			List<string> ListS = new List<string>(max + 200);
-			while(max-- > 0) {
-				string s = NextMessage.ToString();
-				if (s.Contains("\n")) {
-					string[] lines = s.Split('\n');
-					ListS.AddRange(lines);
-				} else {
-					ListS.Add(s);
+			lock(ThreadSafeObject) {
+				int max = MessageCount;
+				List<string> ListS = new List<string>(max + 200);
+				while(max-- > 0) {
+					string s = NextMessage.ToString();
+					if (s.Contains("\n")) {
+						string[] lines = s.Split('\n');
+						ListS.AddRange(lines);
+					} else {
+						ListS.Add(s);
+					}
 				}
+				return ListS;
 			}
-			return ListS;
 		}
 
 
@@ -336,6 +338,7 @@ namespace Zenlefen.Logger {
 					if (LogListAll.Count >= MaxQueueLength) LogListAll.RemoveAt(0);
 					
 					if (EntryPassesFilter(qe)) LogQueueFiltered.Enqueue(qe);
+					if (LogQueueFiltered.Count >= MaxQueueLength) LogQueueFiltered.Dequeue();
 				}
 				
 				// Now dump it into the log file if it's at the right level

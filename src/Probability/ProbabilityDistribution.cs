@@ -214,7 +214,7 @@ namespace Zenlefen.Probability {
 		// Norm(x)   = 1/(Z * sqrt(2*pi)) * e ^ -(x*x)/(2*z*z)
 		//
 		// z = sigma
-		// Norm(x,m,s) = 1/(sqrt(2*pi)) * e ^ -((x-m)*(x-m))/(2*s*s)
+		// Norm(x,m,s) = 1/(s*sqrt(2*pi)) * e ^ -((x-m)*(x-m))/(2*s*s)
 		public override double Mean {
 			get {
 				double mean = 0;
@@ -233,7 +233,7 @@ namespace Zenlefen.Probability {
 			double y = 0;
 			for(int i = 0; i < TotalMixures; i++) {
 				double xd = (x - _Mean[i])/_StdDev[i];
-				y += MixRatios[i] * SingleNormalPD.ONE_OVER_SQRT_2PI * Math.Exp(-0.5*xd*xd);
+				y += MixRatios[i] * SingleNormalPD.ONE_OVER_SQRT_2PI / _StdDev[i] * Math.Exp(-0.5*xd*xd);
 			}
 			return y;
 		}
@@ -343,7 +343,7 @@ namespace Zenlefen.Probability {
 		public override double p(double x) {
 
 			double xd = (x - _Mean)/_StdDev;
-			return ONE_OVER_SQRT_2PI * Math.Exp(-0.5*xd*xd);
+			return ONE_OVER_SQRT_2PI / _StdDev * Math.Exp(-0.5*xd*xd);
 
 		}
 

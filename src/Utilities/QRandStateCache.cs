@@ -78,7 +78,7 @@ namespace Zenlefen.Utilities
         {
             get
             {
-                for (int pos = 0; pos < Cache.Count - 2; pos ++)
+                for (int pos = 0; pos < Cache.Count - 1; pos ++)
                 {
                     int diff = (int)(Cache[pos+1].Counter - Cache[pos].Counter);
                     if (diff < 0) 

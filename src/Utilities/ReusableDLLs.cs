@@ -190,7 +190,7 @@ namespace Zenlefen.Utilities
         RuntimeDLL(Assembly alreadyLoadedAssembly)
         {
             Filename = Path.GetFileName(alreadyLoadedAssembly.GetFiles()[0].Name);
-            DLLPath = Path.GetFullPath(alreadyLoadedAssembly.GetFiles()[0].Name);
+            DLLPath = Path.GetDirectoryName(Path.GetFullPath(alreadyLoadedAssembly.GetFiles()[0].Name));
             CorrectHash = null;
             ID = 0;
             Type = 0;
@@ -353,17 +353,31 @@ namespace Zenlefen.Utilities
 
         }
 
+        // Load raises the resolve event again for a name it can't find: that inner request gets null
+        List<string> NamesBeingResolved = new List<string>();
+
         Assembly EventAssemblyResolve(Object sender, ResolveEventArgs args)
         {
+            if (NamesBeingResolved.Contains(args.Name))
+                return null;
+
             object[] evidenceArgs = null;
             if (args.Name.Contains("SyroRia"))
             {
                 evidenceArgs = EvidenceForOurDirectory;
             }
 
-            Assembly oSatelliteAssembly = Assembly.Load(args.Name, new Evidence(evidenceArgs, null));
+            NamesBeingResolved.Add(args.Name);
+            try
+            {
+                Assembly oSatelliteAssembly = Assembly.Load(args.Name, new Evidence(evidenceArgs, null));
 
-            return oSatelliteAssembly;
+                return oSatelliteAssembly;
+            }
+            finally
+            {
+                NamesBeingResolved.Remove(args.Name);
+            }
         }
 
         public override object InitializeLifetimeService()

@@ -599,6 +599,7 @@ namespace Zenlefen.Utilities
             }
             catch
             {
+                Counter.Dispose();
                 throw new InvalidOperationException("Cannot create perfmon for " + categoryName + "," + counterName + ((processName == null) ? "" : processName));
             }
         }
@@ -716,9 +717,9 @@ namespace Zenlefen.Utilities
             }
             public override string ToString()
             {
-                string s = Start.ToString("#,###");
+                string s = Start.ToString("#,##0");
                 if (End != Start)
-                    s += "-" + End.ToString("#,###");
+                    s += "-" + End.ToString("#,##0");
 
                 return s;
             }
@@ -739,6 +740,7 @@ namespace Zenlefen.Utilities
         {
             this.Items.Add(item);
             IsSorted = false;
+            Ranges = null;
         }
 
         public bool Empty
@@ -773,7 +775,7 @@ namespace Zenlefen.Utilities
                 for (int i = 1; i < Items.Count; i++)
                 {
                     Int64 x = Items[i];
-                    if ((x - end) != 1)
+                    if ((x - end) > 1)
                     {
                         Ranges.Add(new Pair(start, end));
                         start = x;
@@ -830,7 +832,7 @@ namespace Zenlefen.Utilities
 
         try
         {
-          XmlElement elem = (XmlElement)nodeAppSettings.SelectSingleNode(string.Format("//add[@key='{0}']", key));
+          XmlElement elem = (XmlElement)nodeAppSettings.SelectSingleNode(string.Format("add[@key='{0}']", key));
           if (elem != null)
           {
             return elem.GetAttribute("value");
@@ -894,7 +896,7 @@ namespace Zenlefen.Utilities
 
         try
         {
-          XmlElement elem = (XmlElement)nodeAppSettings.SelectSingleNode(string.Format("//add[@key='{0}']", key));
+          XmlElement elem = (XmlElement)nodeAppSettings.SelectSingleNode(string.Format("add[@key='{0}']", key));
           if (elem != null)
           {
             elem.SetAttribute("value", value);
@@ -927,7 +929,7 @@ namespace Zenlefen.Utilities
           if (nodeAppSettings == null)
             throw new InvalidOperationException("appSettings section not found in config file.");
           
-          nodeAppSettings.RemoveChild(nodeAppSettings.SelectSingleNode(string.Format("//add[@key='{0}']", key)));
+          nodeAppSettings.RemoveChild(nodeAppSettings.SelectSingleNode(string.Format("add[@key='{0}']", key)));
           xmlDoc.Save(GetConfigFilePath(programName));
         }
         catch (NullReferenceException e)

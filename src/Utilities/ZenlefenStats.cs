@@ -54,7 +54,7 @@ namespace Zenlefen.Utilities {
 		
 		public static double Sum(byte[] data) {
 			int len = data.Length;
-			uint sum=0;
+			double sum=0;
 			for(int i=0; i<len; i++) sum+=data[i];
 			return sum;
 		}
@@ -94,25 +94,25 @@ namespace Zenlefen.Utilities {
 		public static double StandardDeviation(int[ ] data) {
 			double sumSq = SumSquared(data);
 			double avg   = Average(data);
-			return Math.Sqrt(sumSq/data.Length - avg*avg);
+			return Math.Sqrt(Math.Max(0, sumSq/data.Length - avg*avg));
 		}
 		
 		public static double StandardDeviation(double[ ] data) {
 			double sumSq = SumSquared(data);
 			double avg   = Average(data);
-			return Math.Sqrt(sumSq/data.Length - avg*avg);
+			return Math.Sqrt(Math.Max(0, sumSq/data.Length - avg*avg));
 		}
 
 		public static void GetMeanAndStandardDeviation(double[] data, out double mean, out double stdDev) {
 			double sumSq = SumSquared(data);
 			mean = Average(data);
-			stdDev = Math.Sqrt(sumSq/data.Length - mean*mean);
+			stdDev = Math.Sqrt(Math.Max(0, sumSq/data.Length - mean*mean));
 		}
 
 		public static float StandardDeviation(float[ ] data) {
 			float sumSq = SumSquared(data);
 			float avg   = Average(data);
-			return (float)Math.Sqrt(sumSq/data.Length - avg*avg);
+			return (float)Math.Sqrt(Math.Max(0, sumSq/data.Length - avg*avg));
 		}
 		public static double CorrelationCoefficient(double[] a, double[] b) {
 			// Pearson r coefficient

@@ -40,6 +40,27 @@ namespace Zenlefen.Tests
         }
 
         [Fact]
+        public void DrainingWhileAFilterChangesDoesNotThrow()
+        {
+            QLogger logger = new QLogger(true, null, null);
+            for (int i = 0; i < 1000; i++)
+                logger.LogInfo("Mod", "entry " + i);
+            bool stop = false;
+            Thread filterer = new Thread(() => { while (!stop) { logger.FilterText = "entry"; logger.FilterText = "none"; } });
+            filterer.Start();
+            try
+            {
+                for (int i = 0; i < 200; i++)
+                    logger.GetLogEntriesAsStrings();
+            }
+            finally
+            {
+                stop = true;
+                filterer.Join();
+            }
+        }
+
+        [Fact]
         public void ConsoleConsumerThreadPrintsEntries()
         {
             QLogger logger = new QLogger(true, null, null);

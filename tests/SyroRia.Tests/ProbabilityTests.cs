@@ -50,6 +50,9 @@ namespace Zenlefen.Tests
             for (int i = 0; i < 20000; i++)
                 sum += pd.GetSample(r);
             Assert.InRange(sum / 20000, 6.4, 6.6);
+
+            pd.SetMeanAndSD(new[] { 2.0, 8.0 }, new[] { 4.0, 1.0 }, new[] { 1.0, 0.0 });
+            Assert.Equal(SingleNormalPD.ONE_OVER_SQRT_2PI / 4, pd.p(2), 12);
         }
 
         [Fact]
@@ -65,7 +68,7 @@ namespace Zenlefen.Tests
 
             Assert.InRange(mean, 4.95, 5.05);
             Assert.InRange(sd, 1.95, 2.05);
-            Assert.Equal(SingleNormalPD.ONE_OVER_SQRT_2PI, pd.p(5));
+            Assert.Equal(SingleNormalPD.ONE_OVER_SQRT_2PI / 2, pd.p(5));
 
             SingleNormalPD.SetToUsePreCalculatedRandomDraws(new QRand(1));
             try

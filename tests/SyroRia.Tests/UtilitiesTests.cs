@@ -159,6 +159,8 @@ namespace Zenlefen.Tests
                 condenser.Add(value);
 
             Assert.Equal("3-5; 7; 9-10; 12", condenser.ToString());
+            condenser.Add(6);
+            Assert.Equal("3-7; 9-10; 12", condenser.ToString());
         }
 
         [Fact]
@@ -201,6 +203,8 @@ namespace Zenlefen.Tests
             Assert.Equal(5, ZenlefenStats.Median(data));
             Assert.Equal(5, ZenlefenStats.Average(data));
             Assert.Equal(2, ZenlefenStats.StandardDeviation(data), 12);
+            Assert.Equal(0, ZenlefenStats.StandardDeviation(new[] { 0.1, 0.1, 0.1 }));
+            Assert.Equal(0, ZenlefenStats.StandardDeviation(new[] { 1.7f, 1.7f, 1.7f }));
             Assert.Equal(1, ZenlefenStats.CorrelationCoefficient(data, Array.ConvertAll(data, x => 3 * x + 1)), 12);
             Assert.Equal(-1, ZenlefenStats.CorrelationCoefficient(data, Array.ConvertAll(data, x => -x)), 12);
         }
