@@ -1,6 +1,6 @@
 namespace Zenlefen.Logger
 {
-    #region IconClasses
+    #region LOG_LEVEL
 
     /// <summary>
     /// This is an enum of log levels

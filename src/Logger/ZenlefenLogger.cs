@@ -163,8 +163,7 @@ namespace Zenlefen.Logger {
 		public static QLogger NewReadOnlyListLoggerFromFile(string filePath) {
 			QLogger newLogger = new QLogger(true, null, null);
 			string[] entries = System.IO.File.ReadAllLines(filePath);
-			QLogEntry lastEntry;
-			lastEntry = new QLogEntry();
+			QLogEntry lastEntry = new QLogEntry();
 
 			string messageSoFar = "";
 			foreach(string log in entries) {
@@ -304,8 +303,7 @@ namespace Zenlefen.Logger {
 		//
 		public void Log(string module, string message, LOG_LEVEL level) {
 		
-			QLogEntry QE = new QLogEntry(message, level, module);
-			InsertLogEntry(QE);
+			InsertLogEntry(new QLogEntry(message, level, module));
 		}
 
 		private void AppendToLogFile(string msg) {
@@ -345,7 +343,7 @@ namespace Zenlefen.Logger {
 				//
 				if (UseFile && qe.Level >= _FilterLevelFile) {
 					AppendToLogFile(qe.ToString()+ Environment.NewLine);
-					if ((CounterForCheckFileSize = CounterForCheckFileSize+1) == 1024) {
+					if (++CounterForCheckFileSize == 1024) {
 						CounterForCheckFileSize = 0;
 						FileInfo fileInfo = new FileInfo(LogFilename);
 						if (fileInfo.Length > MaxFileSize) {
