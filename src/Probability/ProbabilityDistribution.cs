@@ -156,7 +156,7 @@ namespace Zenlefen.Probability {
 	public class MixtureModelPD: ProbabilityDistribution<double> {
 
 		public int MaximumMixtures;
-		int TotalMixures;
+		int TotalMixtures;
 		
 		public  double MinimumMean;
 		public  double MaximumMean;
@@ -173,7 +173,7 @@ namespace Zenlefen.Probability {
 		public MixtureModelPD(int maxMixtures, double minMean, double maxMean, double minSDev, double maxSDev) {
 
 			MaximumMixtures = maxMixtures;
-			TotalMixures    = 2;
+			TotalMixtures   = 2;
 			
 			MinimumMean     = minMean;
 			MaximumMean     = maxMean;
@@ -201,7 +201,7 @@ namespace Zenlefen.Probability {
 			double rt = 0;
 			
 			int i;
-			for(i=0; i < TotalMixures-1; i++) {
+			for(i=0; i < TotalMixtures-1; i++) {
 				rt += MixRatios[i];
 				if (r0 <= rt) break;
 			}
@@ -218,7 +218,7 @@ namespace Zenlefen.Probability {
 		public override double Mean {
 			get {
 				double mean = 0;
-				for(int i = 0; i < TotalMixures; i++) {
+				for(int i = 0; i < TotalMixtures; i++) {
 					mean += MixRatios[i] * _Mean[i];
 				}
 				return mean;
@@ -231,7 +231,7 @@ namespace Zenlefen.Probability {
 
 		public override double p(double x) {
 			double y = 0;
-			for(int i = 0; i < TotalMixures; i++) {
+			for(int i = 0; i < TotalMixtures; i++) {
 				double xd = (x - _Mean[i])/_StdDev[i];
 				y += MixRatios[i] * SingleNormalPD.ONE_OVER_SQRT_2PI / _StdDev[i] * Math.Exp(-0.5*xd*xd);
 			}
@@ -240,10 +240,10 @@ namespace Zenlefen.Probability {
 		private void NormalizeMixturesTo1() {
 			double length = 0;
 			int i;
-			for(i = 0; i < TotalMixures; i++) {
+			for(i = 0; i < TotalMixtures; i++) {
 				length += MixRatios[i];
 			}
-			for(i = 0; i < TotalMixures; i++) {
+			for(i = 0; i < TotalMixtures; i++) {
 				MixRatios[i] /= length;
 			}
 		}
@@ -251,8 +251,8 @@ namespace Zenlefen.Probability {
 		}
 		public override void InitDistributionAsRandom(Random r) {
 			
-			TotalMixures = r.Next(MaximumMixtures-1) + 2;
-			for(int i = 0; i < TotalMixures; i++) {
+			TotalMixtures = r.Next(MaximumMixtures-1) + 2;
+			for(int i = 0; i < TotalMixtures; i++) {
 				
 				_Mean[i] = r.NextDouble() * SpanMean + MinimumMean;
 				_StdDev[i] = r.NextDouble() * SpanSD + MinimumSD;
@@ -265,7 +265,7 @@ namespace Zenlefen.Probability {
 		
 		public void SetMeanAndSD( double[] means, double[] sds, double[] ratios) {
 		
-			TotalMixures = means.Length;
+			TotalMixtures = means.Length;
 			means.CopyTo(_Mean, 0);
 			sds.CopyTo(_StdDev, 0);
 			ratios.CopyTo(MixRatios, 0);
@@ -275,7 +275,7 @@ namespace Zenlefen.Probability {
 		public override object Clone() {
 			MixtureModelPD newPD = new MixtureModelPD(this.MaximumMixtures, MinimumMean, MaximumMean, MinimumSD, MaximumSD);
 
-			newPD.TotalMixures = TotalMixures;
+			newPD.TotalMixtures = TotalMixtures;
 			newPD._Mean = (double[])_Mean.Clone();
 			newPD._StdDev = (double[])_StdDev.Clone();
 			newPD.MixRatios = (double[])MixRatios.Clone();
@@ -285,8 +285,8 @@ namespace Zenlefen.Probability {
 		
 		public override string ToString() {
 			StringBuilder sb = new StringBuilder();
-			sb.Append("Mixture of " + TotalMixures + " gauss: ");
-			for(int i = 0; i < TotalMixures; i++) {
+			sb.Append("Mixture of " + TotalMixtures + " gauss: ");
+			for(int i = 0; i < TotalMixtures; i++) {
 				sb.Append("(u=" + _Mean[i] + ", sd=" + _StdDev[i] + ", p=" + MixRatios[i] + ") ");
 			}
 			return sb.ToString();
@@ -379,8 +379,7 @@ namespace Zenlefen.Probability {
 			_StdDev = stdDev;
 		}
 		public override object Clone() {
-			SingleNormalPD newSN = new SingleNormalPD(_Mean, this.StdDev);
-			return newSN;
+			return new SingleNormalPD(_Mean, this.StdDev);
 		}
 		public void InitDistributionAsFlat() {
 			throw new NotSupportedException("InitDistributionAsFlat not allowed on guassian");
