@@ -30,9 +30,7 @@ namespace Zenlefen.Utilities
 
         public static byte[] GenerateKey()
         {
-            DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
-
-            return DES.Key;
+            return new DESCryptoServiceProvider().Key;
         }
 
         DESCryptoServiceProvider Crypto;
@@ -329,8 +327,6 @@ namespace Zenlefen.Utilities
             currentDomain.AssemblyResolve += EventAssemblyResolveHandler;
 
             LoadedAssembly = currentDomain.Load(_AssemblyName);
-
-            return;
         }
 
         public object BindToInterface(Type interfaceType)
@@ -344,8 +340,7 @@ namespace Zenlefen.Utilities
             {
                 if (t.GetInterface(interfaceType.Name) != null)
                 {
-                    object ret = Activator.CreateInstance(t);
-                    return ret;
+                    return Activator.CreateInstance(t);
                 }
             }
 
@@ -370,9 +365,7 @@ namespace Zenlefen.Utilities
             NamesBeingResolved.Add(args.Name);
             try
             {
-                Assembly oSatelliteAssembly = Assembly.Load(args.Name, new Evidence(evidenceArgs, null));
-
-                return oSatelliteAssembly;
+                return Assembly.Load(args.Name, new Evidence(evidenceArgs, null));
             }
             finally
             {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Net;
 using System.Xml;
 using System.Runtime.InteropServices;
-using Zenlefen.Utilities;
 using System.Runtime.Serialization;
 
 namespace Zenlefen.Utilities
@@ -228,7 +227,7 @@ namespace Zenlefen.Utilities
             get 
             {
                 if (_ProcessThread == null)
-                    return TimeSpan.FromTicks(0L);
+                    return TimeSpan.Zero;
                 else
                     return _ProcessThread.TotalProcessorTime;
             }
@@ -284,9 +283,7 @@ namespace Zenlefen.Utilities
             if (lease.CurrentState != System.Runtime.Remoting.Lifetime.LeaseState.Initial)
                 throw new InvalidOperationException("Lease is not initial");
 
-            RemotingLeaseSponsor retme = null;
-
-            retme = new RemotingLeaseSponsor(timeoutSeconds);
+            RemotingLeaseSponsor retme = new RemotingLeaseSponsor(timeoutSeconds);
 
             lease.InitialLeaseTime = TimeSpan.FromSeconds(timeoutSeconds);
             lease.RenewOnCallTime = TimeSpan.FromSeconds(timeoutSeconds);
@@ -409,13 +406,13 @@ namespace Zenlefen.Utilities
 
             byte[] tmp = BitConverter.GetBytes(this.Start);
             Array.Reverse(tmp);
-            IPAddress startIp = new IPAddress(tmp);
-            results += "(" + startIp.ToString() + " - ";
+            IPAddress ip = new IPAddress(tmp);
+            results += "(" + ip.ToString() + " - ";
 
             tmp = BitConverter.GetBytes(this.End);
             Array.Reverse(tmp);
-            startIp = new IPAddress(tmp);
-            results += startIp.ToString() + ") " + this.Continent + ":" + this.Country;
+            ip = new IPAddress(tmp);
+            results += ip.ToString() + ") " + this.Continent + ":" + this.Country;
 
             return results;
         }
@@ -497,7 +494,7 @@ namespace Zenlefen.Utilities
 
             while ((l - o) > 1)
             {
-                middle = (int)((o + l) / 2);
+                middle = (o + l) / 2;
                 IPRangeLocation t = MasterList[middle];
 
                 if (ipv4 >= t.Start && ipv4 <= t.End)
@@ -551,19 +548,16 @@ namespace Zenlefen.Utilities
         private PerformanceCounter Counter = null;
         public static ZenlefenPerformanceMonitor GetProcessVirtualMemoryCounter(string processName)
         {
-            ZenlefenPerformanceMonitor p = null;
             try
             {
-                p = new ZenlefenPerformanceMonitor("Process", "Virtual Bytes", processName);
-                return p;
+                return new ZenlefenPerformanceMonitor("Process", "Virtual Bytes", processName);
             }
             catch
             {
 
                 try
                 {
-                    p = new ZenlefenPerformanceMonitor("Process", "Virtual Bytes", processName + ".scr");
-                    return p;
+                    return new ZenlefenPerformanceMonitor("Process", "Virtual Bytes", processName + ".scr");
                 }
                 catch { return null; }
             }
@@ -571,17 +565,14 @@ namespace Zenlefen.Utilities
 
         public static ZenlefenPerformanceMonitor GetProcessCPUTimeCounter(string processName)
         {
-            ZenlefenPerformanceMonitor p = null;
             try
             {
-                p = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName);
+                return new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName);
             }
             catch
             {
-                p = new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName + ".scr");
+                return new ZenlefenPerformanceMonitor("Process", "% Processor Time", processName + ".scr");
             }
-
-            return p;
         }
 
         public ZenlefenPerformanceMonitor(string categoryName, string counterName, string processName)
@@ -796,17 +787,17 @@ namespace Zenlefen.Utilities
 
             GetRanges();
 
-            StringBuilder u = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
             for (int i = 0; i < Ranges.Count; i++)
             {
                 Pair p = Ranges[i];
-                u.Append(p.ToString());
+                sb.Append(p.ToString());
                 if (i != Ranges.Count - 1)
-                    u.Append("; ");
+                    sb.Append("; ");
             }
 
-            return u.ToString();
+            return sb.ToString();
         }
 
     }
