@@ -114,23 +114,24 @@ namespace Zenlefen.Probability {
 			return Maximum;
 		}
 
-		public override int Mean {
+		// The mean as an offset from Minimum, before it is truncated to an int
+		double MeanOffset {
 			get {
 				double sum = 0;
 				for(int i = 0; i < Span; i++) {
 					sum += i*PDF[i];
 				}
-				return Minimum + (int)(sum/PDFSum);
+				return sum/PDFSum;
 			}
+		}
+
+		public override int Mean {
+			get { return Minimum + (int)MeanOffset; }
 		}
 
 		public override int StdDev {
 			get {
-				double mean = 0;
-				for(int i = 0; i < Span; i++) {
-					mean += i*PDF[i];
-				}
-				mean /= PDFSum;
+				double mean = MeanOffset;
 				double sum = 0;
 				for(int i = 0; i < Span; i++) {
 					sum += (i-mean)*(i-mean)*PDF[i];
